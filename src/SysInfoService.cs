@@ -69,7 +69,7 @@ namespace ITDestekApp
             try
             {
                 using var wc = new WebClient();
-                PublicIp = wc.DownloadString("https://api.ipify.org").Trim();
+                PublicIp = wc.DownloadString(Environment.GetEnvironmentVariable("PUBLIC_IP_URL") ?? "https://api.ipify.org").Trim();
             }
             catch { PublicIp = "0.0.0.0"; }
 
