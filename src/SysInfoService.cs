@@ -159,7 +159,7 @@ namespace ITDestekApp
             try
             {
                 // Only the C drive is measured, whatever the system drive is.
-                var drive = new System.IO.DriveInfo("C");
+                var drive = new DriveInfo("C");
                 // Integer division truncates each size to whole GB before anything else. For
                 // example, 475.9 GB total shows as 475, and the usage percentage below is computed
                 // from these truncated values.
