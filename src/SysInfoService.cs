@@ -146,8 +146,8 @@ namespace ITDestekApp
                     Motherboard = mb["Product"]?.ToString() ?? "";
                     break;
                 }
-                using var searcher2 = new ManagementObjectSearcher("SELECT SMBIOSBIOSVersion FROM Win32_BIOS");
-                foreach (ManagementObject bios in searcher2.Get())
+                using var biosSearcher = new ManagementObjectSearcher("SELECT SMBIOSBIOSVersion FROM Win32_BIOS");
+                foreach (ManagementObject bios in biosSearcher.Get())
                 {
                     BiosVersion = bios["SMBIOSBIOSVersion"]?.ToString() ?? "";
                     break;
